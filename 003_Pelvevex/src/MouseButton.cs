@@ -1,0 +1,13 @@
+namespace Pelvevex
+{
+    /// <summary>
+    /// None stands for input that has no mouse button.
+    /// </summary>
+    public enum MouseButton
+    {
+        None,
+        Left,
+        Right,
+        Middle,
+    }
+}
