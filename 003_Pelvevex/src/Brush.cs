@@ -503,6 +503,16 @@ namespace Pelvevex
 						stamps[i] = CreateStamp(stampSize, radius, mult, newPaint);
 					}
 					break;
+
+				case BrushPressureMode.Mixed:
+					for (int i = 0; i < StampCount; i++)
+					{
+						// Size follows pressure as in Width, opacity as in Opacity.
+						var rel = i / 32.0f;
+						var mult = pressureParams[2] + rel * (1.0f - pressureParams[2]);
+						stamps[i] = CreateStamp(stampSize, mult * radius, (float)Math.Pow(mult, 3), newPaint);
+					}
+					break;
 			}
 		}
 	}

@@ -8,5 +8,6 @@ namespace Pelvevex
         None,
         Width,
         Opacity,
+        Mixed,
     }
 }

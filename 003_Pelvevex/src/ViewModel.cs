@@ -467,7 +467,7 @@ namespace Pelvevex
 
 		#region Notifications (View Model has no dependency)
 
-		public void SetDrawing(Drawing drawing, object file)
+		public void SetDrawing(Drawing drawing, object file = null)
 		{
 			// The previous size is captured before replacing the drawing. Control points are reset
 			// only when the canvas size actually changed.
