@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 using SQLite;
-using Pelvevex.Core;
+using Pelvevex;
 using Android.Content;
 using SkiaSharp;
 

@@ -19,7 +19,7 @@ using Android.Util;
 using Android.Views;
 using Android.Widget;
 
-using Pelvevex.Core;
+using Pelvevex;
 
 using SkiaSharp;
 
@@ -39,7 +39,7 @@ namespace Pelvevex.Android
 
         GalleryDatabase gallery;
 
-        Palette palette { get; set; } = new Palette(Palette.PaletteLayout.Grid);
+        Palette palette { get; set; } = new Palette(Palette.PaletteLayout.Portrait);
 
         PalettePopupWindow paletteControl = null;
         Palette.IElement currentPaletteElement;
@@ -83,7 +83,7 @@ namespace Pelvevex.Android
             if(isSmallScreen)
                 {
                 // Use horizontal version
-                palette = new Palette(Palette.PaletteLayout.Horizontal);
+                palette = new Palette(Palette.PaletteLayout.Landscape);
                 palette.LogCallback = (string message) => Log.Verbose("Pelvevex", message);
                 SKSize paletteSize = palette.SizePixels;
                 // Both ratios take the larger of screen and palette size, so each is at least 1,
@@ -619,7 +619,7 @@ namespace Pelvevex.Android
 
             // In Pick mode, accepting copies the picked colour into the palette slot that was
             // held, then reopens the palette to show it.
-            if(commit && viewModel.WindowMode == MainWindowMode.Pick)
+            if(commit && viewModel.WindowMode == MainWindowMode.PickColor)
                 {
                 currentPaletteElement.Color = viewModel.ColorPickerColor;
 
@@ -928,7 +928,7 @@ namespace Pelvevex.Android
             {
                 popupWindow.Dismiss();
 
-                viewModel.StartAdjustMode(MainWindowMode.Pick);
+                viewModel.StartAdjustMode(MainWindowMode.PickColor);
             };
             return popupWindow;
             }
@@ -979,7 +979,7 @@ namespace Pelvevex.Android
                 {
                     popupWindow.Dismiss();
 
-                    viewModel.StartAdjustMode(MainWindowMode.Adjust);
+                    viewModel.StartAdjustMode(MainWindowMode.AdjustGrid);
                 };
             return popupWindow;
             }
@@ -1009,7 +1009,7 @@ namespace Pelvevex.Android
             // This starts at NFold, so no header is added before the leading NFold entries. A
             // header is added each time the category changes, which assumes Symmetries is grouped
             // by category.
-            SymmetryCategory prevCategory = SymmetryCategory.NFold;
+            SymmetryCategory prevCategory = SymmetryCategory.Basic;
 
             foreach(SymmetryDescriptor descriptor in viewModel.Symmetries)
                 {
@@ -1316,14 +1316,14 @@ namespace Pelvevex.Android
                             FindViewById<View>(Resource.Id.draw_tool_fg).Visibility = ViewStates.Invisible;
                             break;
 
-                        case MainWindowMode.Adjust:
+                        case MainWindowMode.AdjustGrid:
 
                             FindViewById<TextView>(Resource.Id.adjust_message).SetText(Resource.String.AdjustModeMessage);
                             // The n-fold slider is shown only for symmetries that have a rotation.
                             FindViewById<LinearLayout>(Resource.Id.adjust_nfold_layout).Visibility = (viewModel.ActiveSymmetryDescriptor.HasRotation ? ViewStates.Visible : ViewStates.Invisible);
                             break;
 
-                        case MainWindowMode.Pick:
+                        case MainWindowMode.PickColor:
 
                             FindViewById<TextView>(Resource.Id.adjust_message).SetText(Resource.String.PickModeMessage);
                             FindViewById<LinearLayout>(Resource.Id.adjust_nfold_layout).Visibility = ViewStates.Invisible;
