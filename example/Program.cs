@@ -28,7 +28,8 @@ namespace Pelvevex.Example
   pick FILE           pick a file in the chooser
   wait MS             hold still for MS milliseconds
   screenshot FILE     save the topmost canvas's last frame as PNG
-  screen | toasts     list what is on screen, or the toasts so far";
+  screen | toasts     list what is on screen, or the toasts so far
+Actions on one line separated by ';' are done before the app catches up.";
 
         static int Main(string[] args)
         {
@@ -57,7 +58,14 @@ namespace Pelvevex.Example
                 Console.WriteLine("> " + line.Trim());
                 try
                 {
-                    Perform(driver, words, line);
+                    // Actions on one line, separated by ';', are done before the app catches up.
+                    driver.Quickly(() =>
+                    {
+                        foreach (string action in line.Split(';', StringSplitOptions.RemoveEmptyEntries))
+                        {
+                            Perform(driver, action.Split(' ', StringSplitOptions.RemoveEmptyEntries), action);
+                        }
+                    });
                 }
                 catch (Exception e)
                 {
@@ -81,7 +89,7 @@ namespace Pelvevex.Example
         {
             switch (words[0])
             {
-                case "tap" when words.Length == 3:
+                case "tap" when words.Length == 3 && IsNumber(words[1]) && IsNumber(words[2]):
                     driver.Tap(Number(words[1]), Number(words[2]));
                     break;
                 case "tap":
@@ -141,6 +149,11 @@ namespace Pelvevex.Example
                     Console.WriteLine(Usage);
                     break;
             }
+        }
+
+        static bool IsNumber(string word)
+        {
+            return float.TryParse(word, NumberStyles.Float, CultureInfo.InvariantCulture, out _);
         }
 
         static float Number(string word)

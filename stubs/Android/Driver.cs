@@ -25,6 +25,7 @@ namespace Android.StandIn
 
         readonly List<(int id, float x, float y)> pointers = new List<(int id, float x, float y)>();
         View touchTarget;
+        bool acting;
 
         Driver()
         {
@@ -251,6 +252,26 @@ namespace Android.StandIn
         }
 
         /// <summary>
+        /// Several actions done one after the other before the app catches up, as a user who taps
+        /// faster than the app works.
+        /// </summary>
+        public void Quickly(Action actions)
+        {
+            Act(() =>
+            {
+                acting = true;
+                try
+                {
+                    actions();
+                }
+                finally
+                {
+                    acting = false;
+                }
+            });
+        }
+
+        /// <summary>
         /// Saves the last frame of the topmost canvas as PNG.
         /// </summary>
         public void SaveFrame(string pngFile)
@@ -283,6 +304,11 @@ namespace Android.StandIn
 
         void Act(Action action)
         {
+            if(acting)
+            {
+                action();
+                return;
+            }
             SynchronizationContext previous = SynchronizationContext.Current;
             SynchronizationContext.SetSynchronizationContext(Device.Looper);
             try
@@ -479,14 +505,13 @@ namespace Android.StandIn
         static void DescribeTree(View view, string path, StringBuilder text)
         {
             string name = view.Id != 0 ? Device.GetName(view.Id) : path;
-            string shownText = (view as TextView)?.Text;
             if(name != null && (view.Id != 0 || view.HasClick || view is TextView || view is ImageView || view is ProgressBar))
             {
                 text.AppendLine("  " + name + " " + Details(view));
             }
-            else if(!string.IsNullOrEmpty(shownText))
+            else if(!string.IsNullOrEmpty((view as TextView)?.Text))
             {
-                text.AppendLine("  \"" + shownText + "\" " + Details(view));
+                text.AppendLine("  " + Details(view));
             }
             for(int i = 0; i < ((view as ViewGroup)?.ChildCount ?? 0); i++)
             {
@@ -528,7 +553,7 @@ namespace Android.StandIn
             {
                 if(image.Drawable is BitmapDrawable bitmap && bitmap.Bitmap != null)
                 {
-                    details.Add("image=" + bitmap.Bitmap.Width + "x" + bitmap.Bitmap.Height);
+                    details.Add("image=" + (bitmap.Bitmap.ResourceName ?? bitmap.Bitmap.Width + "x" + bitmap.Bitmap.Height));
                 }
                 if(image.Drawable.ColorFilter != null)
                 {

@@ -73,6 +73,11 @@ namespace Android.Graphics
 
         internal SKBitmap Image { get; }
 
+        /// <summary>
+        /// The drawable it was decoded from, for the screen listing.
+        /// </summary>
+        internal string ResourceName { get; set; }
+
         public int Width => Image.Width;
         public int Height => Image.Height;
 
@@ -86,7 +91,7 @@ namespace Android.Graphics
     {
         public static Bitmap DecodeResource(Resources res, int id)
         {
-            return new Bitmap(SKBitmap.Decode(Device.ResourceFile("drawable", id)));
+            return new Bitmap(SKBitmap.Decode(Device.ResourceFile("drawable", id))) { ResourceName = Device.GetName(id) };
         }
 
         /// <summary>
