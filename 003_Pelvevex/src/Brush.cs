@@ -421,7 +421,7 @@ namespace Pelvevex
 				}
 				// Eraser alpha rises toward 255 (keep) as opacity falls, mirroring the painting
 				// case.
-				var alpha = IsEraser ? (byte)(MaxAlpha * (1 - opacity) + opacity * color.Alpha) : (byte)(opacity * color.Alpha);
+				var alpha = IsEraser ? AlphaToCumulativeTableEraser[(byte)(MaxAlpha * (1 - opacity) + opacity * color.Alpha)] : AlphaToCumulativeTable[(byte)(opacity * color.Alpha)];
 				SKColor TransformPixel(SKColor pixel)
 				{
 					if (isEraser)
