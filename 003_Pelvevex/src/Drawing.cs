@@ -130,7 +130,7 @@ namespace Pelvevex
 
 				while (true)
 				{
-					while (right < Width && buffer.Visit(right, segment.Y))
+					while (left < right && right < Width && buffer.Visit(right, segment.Y))
 						++right;
 
 					if (left < right) // it is possible to have an empty segment.
