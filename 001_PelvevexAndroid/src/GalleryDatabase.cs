@@ -213,7 +213,7 @@ namespace Pelvevex.Android
             // so it drops out of the list.
             if (!RestoreItem(item, viewModel, palette))
             {
-                DeleteItem(item);
+                Delete(item.ID);
                 return false;
             }
 
