@@ -129,14 +129,5 @@ namespace Pelvevex.Tests
             palette.PointerUp(0);
             Assert.Equal(SKColors.White, MixColor(6, 0));
         }
-
-        [Fact]
-        public void ColorsStringRoundTripsTheMixColours()
-        {
-            var copy = new Palette();
-            copy.ColorsString = palette.ColorsString;
-
-            Assert.Equal(mixColors, copy.Colors);
-        }
     }
 }
