@@ -51,28 +51,15 @@ namespace Android.StandIn
         public void RunUntilIdle(TimeSpan timeout)
         {
             Stopwatch clock = Stopwatch.StartNew();
-            while(true)
+            Run(() =>
             {
-                (SendOrPostCallback callback, object state) item;
-                lock(gate)
+                if(operations <= 0)
                 {
-                    while(queue.Count == 0)
-                    {
-                        if(operations <= 0)
-                        {
-                            return;
-                        }
-                        TimeSpan left = timeout - clock.Elapsed;
-                        if(left <= TimeSpan.Zero)
-                        {
-                            throw new TimeoutException("The app did not become idle within " + timeout);
-                        }
-                        Monitor.Wait(gate, left);
-                    }
-                    item = queue.Dequeue();
+                    return TimeSpan.Zero;
                 }
-                item.callback(item.state);
-            }
+                TimeSpan left = timeout - clock.Elapsed;
+                return left > TimeSpan.Zero ? left : throw new TimeoutException("The app did not become idle within " + timeout);
+            });
         }
 
         /// <summary>
@@ -81,6 +68,15 @@ namespace Android.StandIn
         public void RunFor(int milliseconds)
         {
             Stopwatch clock = Stopwatch.StartNew();
+            Run(() => TimeSpan.FromMilliseconds(milliseconds) - clock.Elapsed);
+        }
+
+        /// <summary>
+        /// Runs the queued callbacks in turn. While nothing is queued it waits as long as wait
+        /// answers; an answer of zero or less ends the run.
+        /// </summary>
+        void Run(Func<TimeSpan> wait)
+        {
             while(true)
             {
                 (SendOrPostCallback callback, object state) item;
@@ -88,8 +84,8 @@ namespace Android.StandIn
                 {
                     while(queue.Count == 0)
                     {
-                        int left = milliseconds - (int)clock.ElapsedMilliseconds;
-                        if(left <= 0)
+                        TimeSpan left = wait();
+                        if(left <= TimeSpan.Zero)
                         {
                             return;
                         }
