@@ -35,6 +35,11 @@ namespace Android.StandIn
         public static Assembly App { get; private set; }
         public static TextWriter Output { get; set; } = Console.Out;
 
+        /// <summary>
+        /// The app's manifest, copied beside the binaries.
+        /// </summary>
+        public static XElement Manifest { get; private set; }
+
         public static readonly List<Activity> Activities = new List<Activity>();
         public static readonly List<ShownWindow> Windows = new List<ShownWindow>();
         public static readonly List<string> Toasts = new List<string>();
@@ -65,6 +70,7 @@ namespace Android.StandIn
             Toasts.Clear();
             GrantedPermissions.Clear();
             Chooser = null;
+            Manifest = XDocument.Load(Path.Combine(AppContext.BaseDirectory, "Properties", "AndroidManifest.xml")).Root;
 
             ids.Clear();
             names.Clear();
@@ -130,11 +136,6 @@ namespace Android.StandIn
             return Directory.GetFiles(Path.Combine(ResourcesFolder, folder))
                 .First(f => string.Equals(Path.GetFileNameWithoutExtension(f), name, StringComparison.OrdinalIgnoreCase));
         }
-
-        /// <summary>
-        /// The app's manifest, copied beside the binaries.
-        /// </summary>
-        public static XElement Manifest => XDocument.Load(Path.Combine(AppContext.BaseDirectory, "Properties", "AndroidManifest.xml")).Root;
 
         public static void ShowToast(string text)
         {

@@ -45,11 +45,11 @@ namespace Android.Widget
 
         public Orientation Orientation { get; set; }
 
-        internal GravityFlags Gravity { get; private set; }
-
+        /// <summary>
+        /// The stand-in places no views, so gravity changes nothing.
+        /// </summary>
         public void SetGravity(GravityFlags gravity)
         {
-            Gravity = gravity;
         }
 
         internal override ViewGroup.LayoutParams GenerateLayoutParams(int width, int height)
@@ -63,13 +63,14 @@ namespace Android.Widget
             {
             }
 
+            /// <summary>
+            /// The stand-in places no views, so the weight changes nothing.
+            /// </summary>
             public LayoutParams(int width, int height, float weight) : base(width, height)
             {
-                Weight = weight;
             }
 
             public GravityFlags Gravity { get; set; }
-            public float Weight { get; set; }
         }
     }
 
@@ -98,10 +99,11 @@ namespace Android.Widget
             return new LayoutParams(width, height);
         }
 
+        /// <summary>
+        /// The stand-in places no views, so rules change nothing.
+        /// </summary>
         public new class LayoutParams : MarginLayoutParams
         {
-            internal readonly Dictionary<LayoutRules, int> Rules = new Dictionary<LayoutRules, int>();
-
             public LayoutParams(int width, int height) : base(width, height)
             {
             }
@@ -112,12 +114,10 @@ namespace Android.Widget
 
             public void AddRule(LayoutRules verb)
             {
-                Rules[verb] = -1;
             }
 
             public void AddRule(LayoutRules verb, int subject)
             {
-                Rules[verb] = subject;
             }
         }
     }
@@ -154,18 +154,16 @@ namespace Android.Widget
 
         public IMovementMethod MovementMethod { get; set; }
 
-        internal int TextAppearance { get; set; }
-
-        internal int FixedHeight { get; private set; }
-
         public void SetText(int resid)
         {
             Text = Device.GetString(resid);
         }
 
+        /// <summary>
+        /// Sizes come from layout parameters in the stand-in; a text's own height changes nothing.
+        /// </summary>
         public void SetHeight(int pixels)
         {
-            FixedHeight = pixels;
         }
 
         /// <summary>
@@ -365,11 +363,11 @@ namespace Android.Widget
         public bool Focusable { get; set; }
         public bool IsShowing => shown != null;
 
-        internal Drawable Background { get; private set; }
-
+        /// <summary>
+        /// The stand-in draws no window frames, so the background changes nothing.
+        /// </summary>
         public void SetBackgroundDrawable(Drawable background)
         {
-            Background = background;
         }
 
         /// <summary>
@@ -455,9 +453,11 @@ namespace Android.Support.V4.Widget
 {
     public static class TextViewCompat
     {
+        /// <summary>
+        /// The stand-in renders no text, so its appearance changes nothing.
+        /// </summary>
         public static void SetTextAppearance(Android.Widget.TextView textView, int resId)
         {
-            textView.TextAppearance = resId;
         }
     }
 }
