@@ -196,7 +196,6 @@ namespace Android.Support.V7.App
         }
 
         internal string Title { get; private set; }
-        internal View Root { get; private set; }
         internal EventHandler<DialogClickEventArgs> PositiveHandler { get; private set; }
         internal EventHandler<DialogClickEventArgs> NegativeHandler { get; private set; }
 
@@ -271,7 +270,6 @@ namespace Android.Support.V7.App
                     button.Click += (sender, args) => dialog.Press(positive);
                     root.AddView(button);
                 }
-                dialog.Root = root;
                 dialog.shown = new ShownWindow { Owner = dialog, Activity = Device.TopActivity, Root = root };
                 Device.Windows.Add(dialog.shown);
                 return dialog;

@@ -59,7 +59,6 @@ namespace Android.Content
         readonly Dictionary<string, int> extras = new Dictionary<string, int>();
 
         public string Action { get; private set; }
-        public string Type { get; private set; }
         public Android.Net.Uri Data { get; set; }
 
         public Intent SetAction(string action)
@@ -68,15 +67,17 @@ namespace Android.Content
             return this;
         }
 
+        /// <summary>
+        /// The stand-in's chooser lets the user pick any file, so the type changes nothing.
+        /// </summary>
         public Intent SetType(string type)
         {
-            Type = type;
             return this;
         }
 
         public static Intent CreateChooser(Intent target, string title)
         {
-            return new Intent { Action = ActionChooser, Type = target.Type };
+            return new Intent { Action = ActionChooser };
         }
 
         public Intent PutExtra(string name, int value)
@@ -134,7 +135,6 @@ namespace Android.Content.PM
 
     public class PackageInfo : Java.Lang.Object
     {
-        public string PackageName { get; internal set; }
         public string VersionName { get; internal set; }
     }
 
@@ -150,7 +150,7 @@ namespace Android.Content.PM
             {
                 throw new ArgumentException("Package not installed: " + packageName);
             }
-            return new PackageInfo { PackageName = packageName, VersionName = (string)manifest.Attribute(Device.AndroidNs + "versionName") };
+            return new PackageInfo { VersionName = (string)manifest.Attribute(Device.AndroidNs + "versionName") };
         }
     }
 }
