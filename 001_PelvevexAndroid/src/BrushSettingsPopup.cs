@@ -13,14 +13,12 @@ namespace Pelvevex.Android
     /// </summary>
     public class BrushSettingsPopup : PopupWindowControl
     {
-        readonly View mainView;
         readonly SKCanvasView preview;
         Brush brush;
         SKColor color;
 
         public BrushSettingsPopup(View mainView) : base(mainView)
         {
-            this.mainView = mainView;
             preview = new SKCanvasView(mainView.Context);
             preview.PaintSurface += (sender, args) => brush?.DrawPreview(args.Surface.Canvas, color);
             mainView.FindViewById<LinearLayout>(Resource.Id.brush_preview).AddView(preview);
@@ -44,7 +42,7 @@ namespace Pelvevex.Android
 
         void Bind(int sliderId, int value, Action<int> apply)
         {
-            SeekBar slider = mainView.FindViewById<SeekBar>(sliderId);
+            SeekBar slider = ContentView.FindViewById<SeekBar>(sliderId);
             // The value is shown before listening, so only the user's moves change the brush.
             slider.Progress = value;
             slider.ProgressChanged += (sender, args) =>
