@@ -32,13 +32,18 @@ namespace Pelvevex
 			using (SKManagedStream wstream = new SKManagedStream(stream))
 			using (SKCodec codec = SKCodec.Create(wstream))
 			{
+				// Bytes of no known image format give no codec.
+				if (codec == null)
+					return null;
 				var info = codec.Info;
 				info.ColorType = DefaultColorType;
 				info.AlphaType = SKAlphaType.Premul;
 				SKBitmap nativeBitmap = new SKBitmap(info);
-				// Returns null when decoding fails.
-				return codec.GetPixels(nativeBitmap.Info, nativeBitmap.GetPixels()) != SKCodecResult.Success ? null :
-					new Drawing(nativeBitmap);
+				// Returns null when decoding fails, and frees the bitmap it decoded into.
+				if (codec.GetPixels(nativeBitmap.Info, nativeBitmap.GetPixels()) == SKCodecResult.Success)
+					return new Drawing(nativeBitmap);
+				nativeBitmap.Dispose();
+				return null;
 			}
 		}
 

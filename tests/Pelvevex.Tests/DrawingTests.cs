@@ -1,11 +1,13 @@
 using System.Collections.Generic;
+using System.IO;
+using System.Text;
 using SkiaSharp;
 using Xunit;
 
 namespace Pelvevex.Tests
 {
     /// <summary>
-    /// Drawing.FloodFill: which pixels a fill reaches from its seeds.
+    /// Drawing.FloodFill: which pixels a fill reaches from its seeds; Drawing.FromStream on what is no image.
     /// </summary>
     public class DrawingTests
     {
@@ -58,6 +60,15 @@ namespace Pelvevex.Tests
                     bool filled = map[y][x] == 'o' || map[y][x] == '~';
                     Assert.True(filled == (pixel == fill), $"pixel ({x}, {y}) '{map[y][x]}' is {pixel}");
                 }
+            }
+        }
+
+        [Fact]
+        public void FromStreamGivesNullForBytesThatAreNoImage()
+        {
+            using (var stream = new MemoryStream(Encoding.ASCII.GetBytes("not an image")))
+            {
+                Assert.Null(Drawing.FromStream(stream));
             }
         }
     }
