@@ -88,11 +88,13 @@ namespace Pelvevex
 			// already counts the incoming bitmap.
 			var bufferSize = buffer.Aggregate(0L, (size, entry) => size + entry.ByteCount) + bitmap.ByteCount;
 			// Each drop removes the oldest entry, which shifts every index down, so Position
-			// follows. At Position 0 nothing more is dropped.
+			// and SavedPosition follow; a saved drawing that is dropped can no longer be matched.
+			// At Position 0 nothing more is dropped.
 			while (Position > 0 && bufferSize > MaxSize) {
 				bufferSize -= buffer[0].ByteCount;
 				buffer[0].Dispose ();
 				buffer.RemoveAt (0);
+				SavedPosition = SavedPosition > 1 ? SavedPosition - 1 : -1;
 				Position--;
 			}
 
@@ -119,6 +121,8 @@ namespace Pelvevex
 
 		public void Clear ()
 		{
+			foreach (var bitmap in buffer)
+				bitmap.Dispose ();
 			buffer.Clear ();
 			// Equal positions make NeedsSave false for the empty history.
 			Position = SavedPosition = 0;

@@ -106,6 +106,33 @@ namespace Pelvevex.Tests
             Assert.Equal(-1, history.SavedPosition);
             viewModel.Undo();
             Assert.True(history.NeedsSave);
+
+            // The size cap drops the oldest steps: ten 64 MiB drawings fit. The saved step moves
+            // down with the rest, and a dropped one can no longer be matched.
+            var capped = new History();
+            using (var bitmap = new SKBitmap(4096, 4096))
+            {
+                for (int i = 0; i < 5; i++)
+                {
+                    capped.Store(bitmap);
+                }
+                capped.OnSavedToFile();
+                for (int i = 0; i < 7; i++)
+                {
+                    capped.Store(bitmap);
+                }
+                Assert.Equal(10, capped.Position);
+                capped.Position = 5;
+                Assert.True(capped.NeedsSave);
+                capped.Position = 3;
+                Assert.False(capped.NeedsSave);
+                capped.Position = 10;
+                for (int i = 0; i < 3; i++)
+                {
+                    capped.Store(bitmap);
+                }
+                Assert.Equal(-1, capped.SavedPosition);
+            }
         }
     }
 }
