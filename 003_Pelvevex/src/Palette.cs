@@ -249,10 +249,12 @@ namespace Pelvevex
 					holding = true;
 					if(!firstElement.Element.IsBase) {
 						// After one second the hold still counts only if no move past the slop, no
-						// second pointer and no release cleared it. Base cells never raise
-						// ElementHeld, but holding stays set so a release selects them.
+						// second pointer and no release cleared it, and this press is still the one
+						// down. Base cells never raise ElementHeld, but holding stays set so a
+						// release selects them.
+						var press = activePoints [0];
 						await Task.Delay (1000);
-						if (holding)
+						if (holding && activePoints.Contains (press))
 							ElementHeld?.Invoke(this, new EventArgs {Element = firstElement.Element});
 					}
 				}

@@ -299,6 +299,7 @@ namespace Pelvevex
 				GridPinSize = (int)(50 * rawPixelsPerViewPixel);
 				// The pin bitmap is rasterised at GridPinSize, so it must be rebuilt whenever that
 				// size changes.
+				pinBitmap?.Dispose();
 				pinBitmap = GetPinBitmap();
 				GridCenterRadius = 6 * rawPixelsPerViewPixel;
 				gridCenterPaint.StrokeWidth = 0.8f * rawPixelsPerViewPixel;
@@ -548,11 +549,12 @@ namespace Pelvevex
 						{
 							for (int ix = 0; ix < activeSymmetryDescriptor.ControlPointsCount; ++ix)
 							{
-								SKRect bounds = GetPinBounds(activeSymmetry.ControlPoints[ix]);
+								// Pins are drawn in window pixels, so they are hit there too.
+								SKRect bounds = GetPinBounds(DrawingToWindow(activeSymmetry.ControlPoints[ix]));
 								// The pin hit area is enlarged by 3 raw pixels on each side, which
 								// makes pins easier to grab on touch screens.
 								bounds.Inflate(3 * RawPixelsPerViewPixel, 3 * RawPixelsPerViewPixel);
-								if (bounds.Contains(previousPointD))
+								if (bounds.Contains(position))
 								{
 									grabbedControlPointIndex = ix;
 									grabbedOriginalControlPoint = activeSymmetry.ControlPoints[ix];
@@ -814,9 +816,15 @@ namespace Pelvevex
 			}
 			if(newMode == MainWindowMode.PickColor)
 			{
-				previousPoint = new SKPoint(Drawing.Width / 2f, Drawing.Height / 2f);
-				previousPointD = WindowToDrawing(previousPoint);
+				// The picker starts at the drawing's centre, wherever the view shows it.
+				previousPointD = new SKPoint(Drawing.Width / 2f, Drawing.Height / 2f);
+				previousPoint = DrawingToWindow(previousPointD);
 				ColorPickerColor = Drawing.Bitmap.GetPixel((int)previousPointD.X, (int)previousPointD.Y);
+				// Transparent pixels show the background, as when the picker moves.
+				if(ColorPickerColor.Alpha == 0)
+				{
+					ColorPickerColor = BackgroundPaint.Color;
+				}
 			}
 			WindowMode = newMode;
 		}
@@ -1027,8 +1035,8 @@ namespace Pelvevex
 		{
 			using (var stream = GetType().GetTypeInfo().Assembly.GetManifestResourceStream("Pelvevex.Core.PinOrange.png"))
 			using (var manStream = new SKManagedStream(stream))
+			using (SKBitmap tempBitmap = SKBitmap.Decode(manStream))
 			{
-				SKBitmap tempBitmap = SKBitmap.Decode(manStream);
 				// The pin is drawn into a transparent square of GridPinSize, stretched to fill it.
 				SKBitmap pin = new SKBitmap(GridPinSize, GridPinSize, false);
 				pin.Erase(new SKColor(0, 0, 0, 0));
@@ -1090,6 +1098,9 @@ namespace Pelvevex
 
 		private void DrawFill(SKPoint fromPoint, SKColor fillColor)
 		{
+			// A release dragged off the drawing has no pixel to fill from.
+			if (!Drawing.Bounds.Contains(fromPoint))
+				return;
 			// start flood fill with background color at the clicked point and change to fill color
 			var backgroundColor = Drawing.Bitmap.GetPixel((int)fromPoint.X, (int)fromPoint.Y);
 			if (useSymmetry)

@@ -158,6 +158,11 @@ namespace Pelvevex.Tests
         public void FillFloodsTheClosedAreaAndItsSymmetricSeeds()
         {
             Driver driver = App.FirstStart();
+            // A press dragged off the drawing before its release fills nothing, nor its seeds.
+            driver.Tap("fill_tool");
+            driver.Drag(500, 250, -50, 250);
+            Assert.False(App.PaintedNear(App.Frame(driver), 500, 250));
+            driver.Tap("draw_tool");
             driver.Tap("symmetry_tool");
             driver.Tap("Type");
             driver.Tap("Mirror");
@@ -292,6 +297,19 @@ namespace Pelvevex.Tests
         {
             Driver driver = App.FirstStart();
             driver.Tap("draw_tool_fg");
+            // A quick tap on a mix cell, then a press on the red base cell within the second,
+            // opens no editor.
+            driver.Quickly(() =>
+            {
+                driver.Down(0, 56, 266);
+                driver.Up(0, 56, 266);
+                driver.Tap("draw_tool_fg");
+                driver.Down(0, 248, 40);
+            });
+            Assert.DoesNotContain("popup ColorRGBPopup", driver.Windows);
+            driver.Up(0, 248, 40);
+
+            driver.Tap("draw_tool_fg");
             // Held for a second: the first mix cell, black.
             driver.Down(0, 56, 266);
             driver.Up(0, 56, 266);
@@ -331,6 +349,22 @@ namespace Pelvevex.Tests
             Assert.True(cell.Red > 190 && cell.Green < 70, cell.ToString());
             SKColor swatch = App.Swatch(driver);
             Assert.True(swatch.Red > 190 && swatch.Green < 60, swatch.ToString());
+
+            // Zoomed in, picking starts where the drawing's centre shows, here on a red stroke.
+            driver.Tap(56, 330);
+            driver.Drag(500, 384, 524, 384);
+            driver.Down(0, 100, 100);
+            driver.Down(1, 200, 100);
+            driver.Move(1, 300, 100);
+            driver.Up(1, 300, 100);
+            driver.Up(0, 100, 100);
+            driver.Tap("draw_tool_fg");
+            driver.Down(0, 56, 266);
+            driver.Up(0, 56, 266);
+            driver.Tap("hex_input_layout_adjust");
+            driver.Tap("grid_accept");
+            cell = App.Frame(driver).GetPixel(56, 266);
+            Assert.True(cell.Red > 190 && cell.Green < 70, cell.ToString());
         }
 
         [Fact]
