@@ -35,6 +35,7 @@ namespace Pelvevex
 				// The pin bitmap has to be rebuilt after GridPinSize changes, because GetPinBitmap
 				// renders it at that size.
 				GridPinSize = (int)(50 * rawPixelsPerViewPixel);
+				pinBitmap?.Dispose();
 				pinBitmap = GetPinBitmap();
 
 				GridCenterRadius = 6 * rawPixelsPerViewPixel;
@@ -412,11 +413,12 @@ namespace Pelvevex
 						{
 							for (int i = 0; i < activeSymmetryDescriptor.ControlPointsCount; i++)
 							{
-								var rect = GetPinBounds(activeSymmetry.ControlPoints[i]);
+								// Pins are drawn in window pixels, so they are hit there too.
+								var rect = GetPinBounds(DrawingToWindow(activeSymmetry.ControlPoints[i]));
 								// Each pin's hit box is a few view pixels larger than its bitmap.
 								// The first pin whose box contains the press wins.
 								rect.Inflate(3 * RawPixelsPerViewPixel, 3 * RawPixelsPerViewPixel);
-								if (rect.Contains(previousPointD))
+								if (rect.Contains(position))
 								{
 									grabbedControlPointIndex = i;
 									grabbedOriginalControlPoint = activeSymmetry.ControlPoints[i];
@@ -676,9 +678,12 @@ namespace Pelvevex
 
 			if (newMode == MainWindowMode.PickColor)
 			{
-				previousPoint = new SKPoint(Drawing.Width / 2f, Drawing.Height / 2f);
-				previousPointD = WindowToDrawing(previousPoint);
+				// The picker starts at the drawing's centre, wherever the view shows it.
+				previousPointD = new SKPoint(Drawing.Width / 2f, Drawing.Height / 2f);
+				previousPoint = DrawingToWindow(previousPointD);
 				ColorPickerColor = Drawing.Bitmap.GetPixel((int)previousPointD.X, (int)previousPointD.Y);
+				// Transparent pixels show the background, as when the picker moves.
+				if (ColorPickerColor.Alpha == 0) { ColorPickerColor = BackgroundPaint.Color; }
 			}
 
 			WindowMode = newMode;
@@ -917,9 +922,8 @@ namespace Pelvevex
 		{
 			using (var svg = GetType().GetTypeInfo().Assembly.GetManifestResourceStream("Pelvevex.PinOrange.png"))
 			using (var stream = new SKManagedStream(svg))
+			using (var sourcePinBitmap = SKBitmap.Decode(stream))
 			{
-				var sourcePinBitmap = SKBitmap.Decode(stream);
-
 				// The decoded image is scaled to fill a square of GridPinSize by GridPinSize on a
 				// transparent background.
 				var pinSurface = new SKBitmap(GridPinSize, GridPinSize, false);
@@ -986,6 +990,9 @@ namespace Pelvevex
 
 		private void DrawFill(SKPoint fromPoint, SKColor fillColor)
 		{
+			// A release dragged off the drawing has no pixel to fill from.
+			if (!Drawing.Bounds.Contains(fromPoint))
+				return;
 			// The target colour is sampled once at the tapped point and then used for every
 			// mirrored seed. Seeds whose pixels differ may fill regions of a different colour.
 			var colorToFill = Drawing.Bitmap.GetPixel((int)fromPoint.X, (int)fromPoint.Y);
