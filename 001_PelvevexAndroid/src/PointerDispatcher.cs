@@ -29,7 +29,8 @@ namespace Pelvevex.Android
             var currentPointerMap = Enumerable.Range(0, args.Event.PointerCount)
                 .Select(args.Event.GetPointerId);
 
-            switch (args.Event.Action)
+            // Masked, so that an action of any pointer index matches its case.
+            switch (args.Event.ActionMasked)
             {
                 case MotionEventActions.Down:
                 case MotionEventActions.PointerDown:
@@ -60,11 +61,15 @@ namespace Pelvevex.Android
                     if (!isHandlingUpEvent) // Prevent re-entrancy
                     {
                         isHandlingUpEvent = true;
+                        // A pointer up ends only the lifted pointer; up and cancel end them all.
+                        var endedPointerIds = args.Event.ActionMasked == MotionEventActions.PointerUp ?
+                            new[] { args.Event.GetPointerId(args.Event.ActionIndex) } : currentPointerMap;
                         // Snapshot again, since removing from currentPointerIds while the lazy
                         // Intersect enumerates it would throw.
-                        foreach (var removedPointerId in currentPointerIds.Intersect(currentPointerMap).ToList())
+                        foreach (var removedPointerId in currentPointerIds.Intersect(endedPointerIds).ToList())
                         {
-                            handler.PointerUp(removedPointerId, true);
+                            // A cancelled gesture is discarded rather than accepted.
+                            handler.PointerUp(removedPointerId, args.Event.ActionMasked != MotionEventActions.Cancel);
                             currentPointerIds.Remove(removedPointerId);
                         }
                         isHandlingUpEvent = false;

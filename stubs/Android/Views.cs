@@ -448,6 +448,8 @@ namespace Android.Views
         }
 
         public MotionEventActions Action { get; }
+        public MotionEventActions ActionMasked => Action & MotionEventActions.Mask;
+        public int ActionIndex => ((int)Action & (int)MotionEventActions.PointerIndexMask) >> (int)MotionEventActions.PointerIndexShift;
         public int PointerCount => pointers.Count;
         public MotionEventButtonState ButtonState => 0;
 
