@@ -117,6 +117,7 @@ namespace Pelvevex.Android
                     // losing all rows; the second Init's result is not checked.
                     if (!instance.Init())
                     {
+                        instance.database?.Close();
                         File.Delete(dbName);
                         instance.Init();
                     }
@@ -211,9 +212,16 @@ namespace Pelvevex.Android
 
             // A row whose image or settings cannot be restored is removed together with its file,
             // so it drops out of the list.
+            var drawing = viewModel.Drawing;
             if (!RestoreItem(item, viewModel, palette))
             {
                 Delete(item.ID);
+                // A drawing already set from the removed row belongs to no row, so the next Save
+                // inserts it instead of overwriting the open one.
+                if (viewModel.Drawing != drawing)
+                {
+                    OpenedItemId = -1;
+                }
                 return false;
             }
 

@@ -453,6 +453,12 @@ namespace Pelvevex.Android
                 if(!loaded)
                     {
                     Toast.MakeText(this, Resource.String.FileFailedLoadAcknowledge, ToastLength.Long).Show();
+                    // A drawing set before the load failed has no row; like any such drawing, it
+                    // is stored as a new item, so later saves have an entry to update.
+                    if(gallery.OpenedItemId < 0)
+                        {
+                        await FileSaveAsNew(false);
+                        }
                     }
                 }
             }
