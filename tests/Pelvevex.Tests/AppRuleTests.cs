@@ -9,6 +9,8 @@ using Pelvevex.Android;
 
 using SkiaSharp;
 
+using SQLite;
+
 using Xunit;
 
 namespace Pelvevex.Tests
@@ -56,6 +58,22 @@ namespace Pelvevex.Tests
             Assert.DoesNotContain(App.Items, item => item.ID == id);
             Assert.Equal(-1, gallery.OpenedItemId);
             Assert.False(gallery.Load(id, loaded, loadedPalette));
+
+            // A row whose palette no longer parses fails after its drawing was set: the row is
+            // dropped, and Save stores that drawing anew rather than over the open item.
+            gallery.SaveAsNew(viewModel, palette);
+            int broken = gallery.OpenedItemId;
+            (ViewModel other, Palette otherPalette) = Drawing(10, 10);
+            gallery.SaveAsNew(other, otherPalette);
+            int open = gallery.OpenedItemId;
+            using (var connection = new SQLiteConnection(FileHelpers.GetDatabaseFileName()))
+            {
+                connection.Execute("UPDATE GalleryItem SET Palette = ? WHERE ID = ?", "no colour", broken);
+            }
+            Assert.False(gallery.Load(broken, other, otherPalette));
+            gallery.Save(other, otherPalette);
+            Assert.DoesNotContain(App.Items, item => item.ID == broken);
+            Assert.Equal(10, App.Image(App.Items.Single(item => item.ID == open)).Width);
         }
 
         [Fact]
@@ -104,7 +122,7 @@ namespace Pelvevex.Tests
         }
 
         [Fact]
-        public void DispatcherReportsEachNewPointerOnceEveryMoveAndEndsAllPointers()
+        public void DispatcherReportsEachNewPointerOnceEveryMoveAndEndsEachPointerWhenLifted()
         {
             Recorder recorder = new Recorder();
             View view = new View(Application.Context);
@@ -114,13 +132,14 @@ namespace Pelvevex.Tests
             Send(MotionEventActions.Down, (3, 10, 20));
             Send(MotionEventActions.Pointer2Down, (3, 10, 20), (5, 30, 40));
             Send(MotionEventActions.Move, (3, 11, 21), (5, 31, 41));
-            Send(MotionEventActions.Pointer2Up, (3, 11, 21), (5, 31, 41));
-            Send(MotionEventActions.Up, (3, 11, 21));
+            // The first finger is lifted; the second stays down and moves on.
+            Send(MotionEventActions.Pointer1Up, (3, 11, 21), (5, 31, 41));
+            Send(MotionEventActions.Move, (5, 32, 42));
+            Send(MotionEventActions.Up, (5, 32, 42));
             Send(MotionEventActions.Down, (3, 50, 60));
 
             Assert.Equal(new[] { "down 3 {X=10, Y=20}", "down 5 {X=30, Y=40}", "move 3 {X=11, Y=21}", "move 5 {X=31, Y=41}" }, recorder.Calls.Take(4));
-            Assert.Equal(new[] { "up 3", "up 5" }, recorder.Calls.Skip(4).Take(2).OrderBy(call => call));
-            Assert.Equal(new[] { "down 3 {X=50, Y=60}" }, recorder.Calls.Skip(6));
+            Assert.Equal(new[] { "up 3", "move 5 {X=32, Y=42}", "up 5", "down 3 {X=50, Y=60}" }, recorder.Calls.Skip(4));
         }
     }
 }
