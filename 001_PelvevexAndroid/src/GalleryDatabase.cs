@@ -316,13 +316,13 @@ namespace Pelvevex.Android
                 NFoldRotation = (int)viewModel.AdjustNFoldRotation
             };
             // Exactly three control points are stored; fewer than three makes this indexing throw.
-            var v = viewModel.ActiveSymmetry.ControlPoints;
-            item.ControlPoint0X = v[0].X;
-            item.ControlPoint0Y = v[0].Y;
-            item.ControlPoint1X = v[1].X;
-            item.ControlPoint1Y = v[1].Y;
-            item.ControlPoint2X = v[2].X;
-            item.ControlPoint2Y = v[2].Y;
+            var controlPoints = viewModel.ActiveSymmetry.ControlPoints;
+            item.ControlPoint0X = controlPoints[0].X;
+            item.ControlPoint0Y = controlPoints[0].Y;
+            item.ControlPoint1X = controlPoints[1].X;
+            item.ControlPoint1Y = controlPoints[1].Y;
+            item.ControlPoint2X = controlPoints[2].X;
+            item.ControlPoint2Y = controlPoints[2].Y;
 
             item.Timestamp = DateTime.UtcNow; // All timestamps are UTC
 
@@ -357,7 +357,7 @@ namespace Pelvevex.Android
                         // symmetry is off, matches nothing and leaves the current descriptor in
                         // place.
                         var desc = viewModel.Symmetries.FirstOrDefault(s => s.Title == item.ActiveSymmetry);
-                        var data = new SKPoint[3] { new SKPoint(item.ControlPoint0X, item.ControlPoint0Y),
+                        var controlPoints = new SKPoint[3] { new SKPoint(item.ControlPoint0X, item.ControlPoint0Y),
                             new SKPoint(item.ControlPoint1X, item.ControlPoint1Y), new SKPoint(item.ControlPoint2X, item.ControlPoint2Y) };
                         if (desc != null)
                             viewModel.ActiveSymmetryDescriptor = desc;
@@ -365,7 +365,7 @@ namespace Pelvevex.Android
                         // Rotation and control points are applied after the descriptor, so they
                         // act on the newly selected symmetry rather than the previous one.
                         viewModel.AdjustNFoldRotation = item.NFoldRotation;
-                        viewModel.ActiveSymmetry.SetControlPoints(data);
+                        viewModel.ActiveSymmetry.SetControlPoints(controlPoints);
 
                         palette.ColorsString = item.Palette;
                     }

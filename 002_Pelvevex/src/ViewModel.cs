@@ -566,8 +566,8 @@ namespace Pelvevex
 										// This is the absolute cosine of the angle at point 0.
 										// Above 0.99, about 8 degrees from collinear, the three
 										// points are rejected as nearly in line.
-										var wut = (float)Math.Abs(Geometry.DotProduct(diff1, diff2)) / Geometry.Length(diff1) / Geometry.Length(diff2);
-										if (wut > 0.99)
+										var cosine = Math.Abs(Geometry.DotProduct(diff1, diff2)) / Geometry.Length(diff1) / Geometry.Length(diff2);
+										if (cosine > 0.99)
 										{
 											invalidSymmetry = true;
 										}

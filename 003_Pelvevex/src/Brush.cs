@@ -360,10 +360,10 @@ namespace Pelvevex
 		{
 			// The blur spreads outward by softness * radius, so the stamp is enlarged by the same
 			// amount.
-			var newPhase = softness > 0.01f ? softness * radius : 0.0f;
+			var blurRadius = softness > 0.01f ? softness * radius : 0.0f;
 			softnessMaskFilter?.Dispose();
 			softnessMaskFilter = softness > 0.01f ? SKMaskFilter.CreateBlur(SKBlurStyle.Normal,
-				SKMaskFilter.ConvertRadiusToSigma(newPhase)) : null;
+				SKMaskFilter.ConvertRadiusToSigma(blurRadius)) : null;
 
 			// When not an eraser, paint ends up disposed and is not replaced here.
 			paint?.Dispose();
@@ -377,7 +377,7 @@ namespace Pelvevex
 			try
 			{
 				// +2 is to guarantee that we will get at least one point inside in the case of eraser
-				int stampSize = (int)Math.Ceiling(2 * (radius + newPhase + 2));
+				int stampSize = (int)Math.Ceiling(2 * (radius + blurRadius + 2));
 				UpdateStamps(stampSize, radius, newPaint);
 
 				if (isEraser)

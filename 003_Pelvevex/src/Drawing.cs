@@ -99,21 +99,21 @@ namespace Pelvevex
 					// visited.
 					if (previousParent.Y != y)
 					{
-						var str = new FloodFillSegment { Left = left, Right = right, Y = y };
-						candidates.Push(new Tuple<FloodFillSegment, FloodFillSegment>(str, parent));
+						var candidate = new FloodFillSegment { Left = left, Right = right, Y = y };
+						candidates.Push(new Tuple<FloodFillSegment, FloodFillSegment>(candidate, parent));
 					}
 					else
 					{
 						if (left < previousParent.Left)
 						{
-							var str = new FloodFillSegment { Left = left, Right = Math.Min(right, previousParent.Left), Y = y };
-							candidates.Push(new Tuple<FloodFillSegment, FloodFillSegment>(str, parent));
+							var candidate = new FloodFillSegment { Left = left, Right = Math.Min(right, previousParent.Left), Y = y };
+							candidates.Push(new Tuple<FloodFillSegment, FloodFillSegment>(candidate, parent));
 						}
 
 						if (right > previousParent.Right)
 						{
-							var str = new FloodFillSegment { Left = Math.Max(left, previousParent.Right), Right = right, Y = y };
-							candidates.Push(new Tuple<FloodFillSegment, FloodFillSegment>(str, parent));
+							var candidate = new FloodFillSegment { Left = Math.Max(left, previousParent.Right), Right = right, Y = y };
+							candidates.Push(new Tuple<FloodFillSegment, FloodFillSegment>(candidate, parent));
 						}
 					}
 				}

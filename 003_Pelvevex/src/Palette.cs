@@ -301,10 +301,10 @@ namespace Pelvevex
 
 		public void PointerUp (int pointerId, bool accepted = true)
 		{
-			var point = activePoints.FindIndex (ps => ps.PointerId == pointerId);
+			var index = activePoints.FindIndex (ps => ps.PointerId == pointerId);
 
 			// ignore duplicate notifications for one pointer device
-			if (point < 0)
+			if (index < 0)
 				return;
 
 			// multi-finger release
@@ -358,7 +358,7 @@ namespace Pelvevex
 			firstElement = null;
 			secondElement = null;
 			// erase pointer state
-			activePoints.RemoveAt (point);
+			activePoints.RemoveAt (index);
 			// maxActivePoints resets only once every pointer is up, so a two-finger gesture is not
 			// read as a single tap on partial release.
 			if (activePoints.Count == 0)

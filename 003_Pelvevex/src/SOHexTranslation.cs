@@ -54,10 +54,10 @@ namespace Pelvevex
             SKPoint vm31 = TranslationBase[0] + Geometry.Multiply(v3, -1);
 
             // The limits are inclusive on both ends, so cells at the screen edges also get lines.
-            var Items = GetTranslationLimits();
+            var limits = GetTranslationLimits();
 
-            for (int i = Items.Item1; i <= Items.Item2; i++)
-                for (int j = Items.Item3; j <= Items.Item4; j++)
+            for (int i = limits.Item1; i <= limits.Item2; i++)
+                for (int j = limits.Item3; j <= limits.Item4; j++)
                 {
                     SKPoint pt = TranslationOrigin + Geometry.Multiply(TranslationBase[0], i) + Geometry.Multiply(TranslationBase[1], j);
                     // Each cell adds three segments that leave the same interior point. Together

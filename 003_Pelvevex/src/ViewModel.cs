@@ -528,14 +528,14 @@ namespace Pelvevex
 			// Repeated down events for a pointer that is already tracked are ignored, as are
 			// presses that land outside the drawing.
 			if (activePoints.Any(ps => ps.PointerId == pointerId)) return;
-			SKPoint winPoint = WindowToDrawing(position);
-			if (!Drawing.Bounds.Contains(winPoint)) return;
+			SKPoint pointD = WindowToDrawing(position);
+			if (!Drawing.Bounds.Contains(pointD)) return;
 			activePoints.Add(new PointerState { PointerId = pointerId, Position = position, MouseButton = mouseButton, IsEraser = isEraser, Pressure = pressure });
 			// maxActivePoints remembers whether the gesture ever had more than one pointer. It is
 			// reset only once all pointers are up.
 			maxActivePoints = Math.Max(activePoints.Count, maxActivePoints);
 
-			startPointD = previousPointD = winPoint;
+			startPointD = previousPointD = pointD;
 			if (activePoints.Count == 1)
 			{
 				previousPoint = position;
@@ -632,7 +632,7 @@ namespace Pelvevex
 				else
 				{
 					// translate to drawing coordinates
-					SKPoint deviceCoordinates = WindowToDrawing(position);
+					SKPoint drawingCoordinates = WindowToDrawing(position);
 					switch (windowMode)
 					{
 						case MainWindowMode.Draw:
@@ -640,7 +640,7 @@ namespace Pelvevex
 							// Only the segment since the last drawn point is stroked.
 							// previousPointD moves forward only when the brush produced at least
 							// one step, so short moves accumulate until they are long enough.
-							SKPoint offset = deviceCoordinates - previousPointD;
+							SKPoint offset = drawingCoordinates - previousPointD;
 							float lenOffset = Geometry.Length(offset);
 							// A pen eraser tip or the right mouse button erases, whatever tool is
 							// selected.
@@ -650,7 +650,7 @@ namespace Pelvevex
 							{
 								isDrawing = true;
 								DrawLines(brush, previousPointD, offset, lenOffset, count, ps.Pressure, pressure);
-								previousPointD = deviceCoordinates;
+								previousPointD = drawingCoordinates;
 								RepaintCallback?.Invoke();
 							}
 							break;
@@ -662,7 +662,7 @@ namespace Pelvevex
 									// The pin follows the drag relative to where it was grabbed,
 									// not the absolute pointer position. This keeps the pin from
 									// jumping under the finger.
-									SKPoint newControlPoint = grabbedOriginalControlPoint + deviceCoordinates - startPointD;
+									SKPoint newControlPoint = grabbedOriginalControlPoint + drawingCoordinates - startPointD;
 									bool outOfBounds = false;
 									var newControlPoints = activeSymmetry.ControlPoints.ToList();
 									for (int ix = 0; ix < activeSymmetryDescriptor.ControlPointsCount; ++ix)
@@ -718,7 +718,7 @@ namespace Pelvevex
 						case MainWindowMode.PickColor:
 							// The sample point is clipped to the last valid pixel so GetPixel
 							// never reads outside the bitmap.
-							SKPoint xy1 = Geometry.ClipToRect(deviceCoordinates, new SKRect(0, 0, Drawing.Width - 1, Drawing.Height - 1));
+							SKPoint xy1 = Geometry.ClipToRect(drawingCoordinates, new SKRect(0, 0, Drawing.Width - 1, Drawing.Height - 1));
 							ColorPickerColor = Drawing.Bitmap.GetPixel((int)xy1.X, (int)xy1.Y);
 							// Transparent pixels show the background on screen, so the picker
 							// reports the background colour for them.
