@@ -141,7 +141,7 @@ namespace Pelvevex.Android
                 // The index comes from the button's position among its siblings, so buttons must
                 // be added in the same order as FixedBrushSizes.
                 button.Click += (sender, args) => viewModel.FixedBrushSizeIndex = brushSizes.IndexOfChild((View)sender);
-                brushSizes.AddView(button, fullSize, -1);
+                brushSizes.AddView(button, fullSize, ViewGroup.LayoutParams.MatchParent);
                 }
             brushSizes.SetGravity(GravityFlags.Center);
 
@@ -154,7 +154,7 @@ namespace Pelvevex.Android
                         // The slider carries ten steps per fold, and integer division drops the
                         // remainder. Progress 0 gives 2-fold and progress 35 gives 5-fold.
                         // AutoSaveHistoryCount serves only as that step count here.
-                        viewModel.AdjustNFoldRotation = (double)(args.Progress / AutoSaveHistoryCount + 2);
+                        viewModel.AdjustNFoldRotation = args.Progress / AutoSaveHistoryCount + 2;
                         }
                 };
 
@@ -675,7 +675,7 @@ namespace Pelvevex.Android
         PopupWindow CreateFilePopupWindow(View parent)
             {
             View layout = ((LayoutInflater)GetSystemService(Context.LayoutInflaterService)).Inflate(Resource.Layout.FilePopup, null);
-            PopupWindow popupWindow = new PopupWindow(layout, -2, -2);// WrapContent, WrapContent);
+            PopupWindow popupWindow = new PopupWindow(layout, ViewGroup.LayoutParams.WrapContent, ViewGroup.LayoutParams.WrapContent);
 
             // https://stackoverflow.com/questions/6363154/screenshot-layout-in-style-of-a-alertbox-action-bar
             popupWindow.SetBackgroundDrawable(new BitmapDrawable());
@@ -818,7 +818,7 @@ namespace Pelvevex.Android
         PopupWindow CreateColorPaletteHelpPopupWindow(View parent)
             {
             View layout = ((LayoutInflater)GetSystemService(Context.LayoutInflaterService)).Inflate(Resource.Layout.PaletteHelp, null);
-            PopupWindow popupWindow = new PopupWindow(layout, -2, -2);
+            PopupWindow popupWindow = new PopupWindow(layout, ViewGroup.LayoutParams.WrapContent, ViewGroup.LayoutParams.WrapContent);
 
             popupWindow.SetBackgroundDrawable(new BitmapDrawable());
             popupWindow.OutsideTouchable = true;
@@ -840,7 +840,7 @@ namespace Pelvevex.Android
             {
             View layout = ((LayoutInflater)GetSystemService(Context.LayoutInflaterService)).Inflate(Resource.Layout.ColorRGBPopup, null);
 
-            PopupWindow popupWindow = new PopupWindow(layout, -2, -2);// WrapContent, WrapContent);
+            PopupWindow popupWindow = new PopupWindow(layout, ViewGroup.LayoutParams.WrapContent, ViewGroup.LayoutParams.WrapContent);
 
             popupWindow.SetBackgroundDrawable(new BitmapDrawable());
             popupWindow.OutsideTouchable = true;
@@ -943,7 +943,7 @@ namespace Pelvevex.Android
             {
             View layout = ((LayoutInflater)GetSystemService(Context.LayoutInflaterService)).Inflate(Resource.Layout.SymmetryPopup, null);
 
-            PopupWindow popupWindow = new PopupWindow(layout, -2, -2);// WrapContent, WrapContent);
+            PopupWindow popupWindow = new PopupWindow(layout, ViewGroup.LayoutParams.WrapContent, ViewGroup.LayoutParams.WrapContent);
 
             popupWindow.SetBackgroundDrawable(new BitmapDrawable());
             popupWindow.OutsideTouchable = true;
@@ -994,7 +994,7 @@ namespace Pelvevex.Android
             {
             View layout = ((LayoutInflater)GetSystemService(Context.LayoutInflaterService)).Inflate(Resource.Layout.SymmetryTypePopup, null);
 
-            PopupWindow popupWindow = new PopupWindow(layout, -2, -2);// WrapContent, WrapContent);
+            PopupWindow popupWindow = new PopupWindow(layout, ViewGroup.LayoutParams.WrapContent, ViewGroup.LayoutParams.WrapContent);
 
             popupWindow.SetBackgroundDrawable(new BitmapDrawable());
             popupWindow.OutsideTouchable = true;
@@ -1079,7 +1079,7 @@ namespace Pelvevex.Android
             // Glue
             View glue = new View(this);
             // A zero-size view with weight 1 pushes the check-mark label to the right edge.
-            glue.LayoutParameters = new TableLayout.LayoutParams(-2, -1, 1f);
+            glue.LayoutParameters = new TableLayout.LayoutParams(ViewGroup.LayoutParams.WrapContent, ViewGroup.LayoutParams.MatchParent, 1f);
             container.AddView(glue);
 
             TextView selectedLabel = new TextView(this);

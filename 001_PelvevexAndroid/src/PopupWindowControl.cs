@@ -5,10 +5,8 @@ namespace Pelvevex.Android
 {
     public class PopupWindowControl : PopupWindow
     {
-        /// <summary>
-        /// -2 is wrap content for both width and height.
-        /// </summary>
-        public PopupWindowControl(global::Android.Views.View mainView) : base(mainView, -2, -2)
+        public PopupWindowControl(global::Android.Views.View mainView)
+            : base(mainView, global::Android.Views.ViewGroup.LayoutParams.WrapContent, global::Android.Views.ViewGroup.LayoutParams.WrapContent)
         {
             // The popup is given a background drawable so outside touches can dismiss it.
             SetBackgroundDrawable(new BitmapDrawable());

@@ -124,7 +124,7 @@ namespace Pelvevex
 			{
 				var colorAlpha = (byte)(isEraser ? 255 - value : value);
 				if (colorAlpha != color.Alpha)
-					Color = color.WithAlpha((byte)(isEraser ? 255 - value : value));
+					Color = color.WithAlpha(colorAlpha);
 			}
 		}
 
@@ -425,9 +425,9 @@ namespace Pelvevex
 				SKColor TransformPixel(SKColor pixel)
 				{
 					if (isEraser)
-						return pixel.WithAlpha(ApplyOpacityTableEraser[(int)alpha, pixel.Alpha]);
+						return pixel.WithAlpha(ApplyOpacityTableEraser[alpha, pixel.Alpha]);
 					else
-						return pixel.WithAlpha(ApplyOpacityTable[(int)alpha, pixel.Alpha]);
+						return pixel.WithAlpha(ApplyOpacityTable[alpha, pixel.Alpha]);
 				}
 
 				int stampHalfSize = stampSize / 2;
@@ -486,8 +486,8 @@ namespace Pelvevex
 				case BrushPressureMode.Width:
 					for (int i = 0; i < StampCount; i++)
 					{
-						// Uses 32 for StampCount, so index 31 gives a multiplier just below 1.
-						var rel = i / 32.0f;
+						// The last index gives a multiplier just below 1.
+						var rel = (float)i / StampCount;
 						var mult = pressureParams[2] + rel * (1.0f - pressureParams[2]);
 						stamps[i] = CreateStamp(stampSize, mult * radius, 1.0f, newPaint);
 					}
@@ -496,7 +496,7 @@ namespace Pelvevex
 				case BrushPressureMode.Opacity:
 					for (int i = 0; i < StampCount; i++)
 					{
-						var rel = i / 32.0f;
+						var rel = (float)i / StampCount;
 						var mult = pressureParams[2] + rel * (1.0f - pressureParams[2]);
 						// Cubing makes opacity fall off faster at low pressure.
 						mult = (float)Math.Pow(mult, 3);
@@ -508,7 +508,7 @@ namespace Pelvevex
 					for (int i = 0; i < StampCount; i++)
 					{
 						// Size follows pressure as in Width, opacity as in Opacity.
-						var rel = i / 32.0f;
+						var rel = (float)i / StampCount;
 						var mult = pressureParams[2] + rel * (1.0f - pressureParams[2]);
 						stamps[i] = CreateStamp(stampSize, mult * radius, (float)Math.Pow(mult, 3), newPaint);
 					}

@@ -363,16 +363,16 @@ namespace Pelvevex
 			pinBitmap = GetPinBitmap();
 
 			colorPickerBackgroundPath = new SKPath();
-			colorPickerBackgroundPath.MoveTo(0, -50);
-			colorPickerBackgroundPath.ArcTo(new SKRect { Top = -100, Right = 50 * 2 + 5, Bottom = 0 }, 180, 270, false);
+			colorPickerBackgroundPath.MoveTo(0, -ColorPickerSize);
+			colorPickerBackgroundPath.ArcTo(new SKRect { Top = -ColorPickerSize * 2, Right = ColorPickerSize * 2 + 5, Bottom = 0 }, 180, 270, false);
 			colorPickerBackgroundPath.LineTo(0, 0);
 			colorPickerBackgroundPath.Close();
 			colorPickerBackgroundPaint = new SKPaint { Color = SKColors.Black, MaskFilter = SKMaskFilter.CreateBlur(
 				SKBlurStyle.Normal, SKMaskFilter.ConvertRadiusToSigma(5)) };
 			colorPickerPath = new SKPath();
 			colorPickerPath.MoveTo(0, ColorPickerSize);
-			colorPickerPath.MoveTo(0, -50);
-			colorPickerPath.ArcTo(new SKRect { Top = -100, Right = 50 * 2, Bottom = 0 }, 180, 270, false);
+			colorPickerPath.MoveTo(0, -ColorPickerSize);
+			colorPickerPath.ArcTo(new SKRect { Top = -ColorPickerSize * 2, Right = ColorPickerSize * 2, Bottom = 0 }, 180, 270, false);
 			colorPickerPath.LineTo(0, 0);
 			colorPickerPath.Close();
 
@@ -405,7 +405,7 @@ namespace Pelvevex
 			StrokeWidth = 0.4f,
 			IsStroke = true,
 			IsAntialias = true,
-			PathEffect = SKPathEffect.CreateDash(new float[] { 5, 5 }, 5)
+			PathEffect = SKPathEffect.CreateDash(new float[] { GridLineDashLength, GridLineDashLength }, GridLineDashLength)
 		};
 		private readonly SKPaint gridLinePaintWhite = new SKPaint()
 		{
@@ -413,7 +413,7 @@ namespace Pelvevex
 			StrokeWidth = 0.4f,
 			IsStroke = true,
 			IsAntialias = true,
-			PathEffect = SKPathEffect.CreateDash(new float[] { 5, 5 }, 0)
+			PathEffect = SKPathEffect.CreateDash(new float[] { GridLineDashLength, GridLineDashLength }, 0)
 		};
 		private readonly SKPaint gridCenterPaint = new SKPaint()
 		{
