@@ -332,12 +332,12 @@ namespace Pelvevex.Android
         }
 
         /// <summary>
-        /// Attempt to restore file content against the viewModel. Returns true for succes
+        /// Attempt to restore file content against the viewModel. Returns true for success
         /// </summary>
         protected static bool RestoreItem(GalleryItem item, ViewModel viewModel, Palette palette)
         {
             bool ok = false;
-            // Setting the active symmety in the ViewModelManager must succeed. If the symmetry bundle version
+            // Setting the active symmetry in the ViewModel must succeed. If the symmetry bundle version
             // is different between app release versions , the state can become invalid and produce a mismatched
             // control points count error, etc.
             try
